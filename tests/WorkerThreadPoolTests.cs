@@ -5,7 +5,6 @@ namespace TesterCore.Tests
     using System.Linq;
     using System.Reflection;
     using System.Threading;
-    using System.Threading.Tasks;
     using Xunit;
 
     public class WorkerThreadPoolTests
@@ -18,6 +17,13 @@ namespace TesterCore.Tests
             var threads = (List<Thread>)typeof(WorkerThreadPool<string>)
                 .GetField("threads", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(pool);
             threads.ForEach(thread => Assert.True(thread.Join(Timeout), thread.Name + " did not exit"));
+        }
+
+        private static bool FinishesInTime(ThreadStart work)
+        {
+            var thread = new Thread(work) { IsBackground = true };
+            thread.Start();
+            return thread.Join(Timeout);
         }
 
         private static void EnqueueAll(WorkerThreadPool<string> pool, params string[] tasks)
@@ -51,7 +57,7 @@ namespace TesterCore.Tests
         [Fact]
         public void WaitAllWaitsForRunningTasksAndReturnsAtOnceWhenIdle()
         {
-            Assert.True(Task.Run(() => new WorkerThreadPool<string>(2, task => { }).waitAll()).Wait(Timeout));
+            Assert.True(FinishesInTime(new WorkerThreadPool<string>(2, task => { }).waitAll));
 
             int finished = 0;
             var pool = new WorkerThreadPool<string>(4, task =>
@@ -61,7 +67,7 @@ namespace TesterCore.Tests
             });
             EnqueueAll(pool, "a", "b");
 
-            Assert.True(Task.Run(() => pool.waitAll()).Wait(Timeout));
+            Assert.True(FinishesInTime(pool.waitAll));
             Assert.Equal(2, finished);
         }
 
