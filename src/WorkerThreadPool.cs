@@ -68,9 +68,12 @@ namespace TesterCore
                         Monitor.Wait(locker);
 
                     // Marked busy in the same lock that dequeues, so waitAll never sees an empty
-                    // queue with the job not yet counted as busy.
-                    threadBusy[threadID] = true;
+                    // queue with the job not yet counted as busy; a worker that takes the
+                    // end-of-work null stays idle and wakes waitAll as it exits.
                     taskObject = taskObjects.Dequeue();
+                    threadBusy[threadID] = taskObject != null;
+                    if (taskObject == null)
+                        Monitor.PulseAll(locker);
                 }
 
                 // if empty, exit the thread

@@ -84,8 +84,9 @@ namespace TesterCore.Tests
 
             pool.noMoreJobs();
 
-            AssertWorkersExit(pool);
+            Assert.True(FinishesInTime(pool.waitAll));
             Assert.Equal(new[] { "a", "b", "c", "d", "e" }, ran.OrderBy(t => t));
+            AssertWorkersExit(pool);
         }
 
         [Fact]
@@ -107,6 +108,7 @@ namespace TesterCore.Tests
             release.Set();
 
             AssertWorkersExit(pool);
+            Assert.True(FinishesInTime(pool.waitAll));
             Assert.Equal(new[] { "running" }, finished);
         }
 
