@@ -105,13 +105,13 @@ namespace TesterCore
                 
                 // Checked under the lock before waiting, so a pool that is already idle returns at
                 // once without a pulse.
-                bool anyThreadBusy = threadBusy.Any(b => b == true);
+                bool anyThreadBusy = threadBusy.Any(b => b);
                 // Loops because a pulse only means something changed; with 4 workers and 2 queued
                 // jobs it keeps waiting until both are taken and all 4 flags are false.
-                while (taskObjects.Count != 0 | anyThreadBusy)
+                while (taskObjects.Count != 0 || anyThreadBusy)
                 {
                     Monitor.Wait(locker);
-                    anyThreadBusy = threadBusy.Any(b => b == true);
+                    anyThreadBusy = threadBusy.Any(b => b);
                     
                 }
             }
